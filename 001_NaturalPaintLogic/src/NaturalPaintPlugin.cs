@@ -898,7 +898,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
       view.ClaimOwnership();
       NaturalPaintLogic.PaintResult result = NaturalPaintLogic.PaintCommit.Apply(new NetworkPaintStore(view), SelectedFinish.Id, target.Kind);
       if (result == NaturalPaintLogic.PaintResult.NotOwner) { Tell(player, "Could not acquire the piece. Please try again."); return; }
-      if (result != NaturalPaintLogic.PaintResult.Applied && result != NaturalPaintLogic.PaintResult.Unchanged) return;
+      if (result != NaturalPaintLogic.PaintResult.Success && result != NaturalPaintLogic.PaintResult.Unchanged) return;
       bool opacityChanged = false;
       if (target.Kind == NaturalPaintLogic.PaintMaterial.Crystal) {
         // Restoring the original (finish 0) also returns opacity to the native value (-1).

@@ -14,7 +14,7 @@ namespace NaturalPaintLogic
     /// The value order must stay the same as PaintFixtureSupport.PaintMaterial. Kinds pass between
     /// the two as int, and Unsupported must stay 0.
     /// </summary>
-    internal enum PaintMaterial { Unsupported, Wood, Stone, CoreWood, FineWood, Darkwood, Ashwood, YggdrasilWood, Timberwood, Scalewood, Marble, Grausten, Metal, Flametal, Crystal, Ice, Thatch }
+    internal enum PaintMaterial { Unsupported, Wood, Stone, CoreWood, FineWood, Darkwood, Ashwood, YggdrasilWood, Timberwood, Scalewood, Marble, Grausten, Metal, Flametal, Crystal, Ice, Thatch, None = Unsupported }
     internal interface IPaintStore { bool CanWrite { get; } int FinishId { get; set; } }
     internal interface IBrushInventory { int Count(string resource); int FreeSlots { get; } object Capture(); void Restore(object snapshot); bool AddBrush(); void Spend(string resource, int amount); }
 }

@@ -193,7 +193,7 @@ public static class ClearBuildingView
     {
         Stop(); Camera.onPreCull -= BeforeCamera; Camera.onPostRender -= AfterCamera;
         owner = null; manager = null; natural = null; clear = null; buttonStyle = null;
-        if (externalHarmony != null) externalHarmony.UnpatchSelf(); externalHarmony = null; externalStop = null;
+        if (externalHarmony != null) externalHarmony.UnpatchAll(externalHarmony.Id); externalHarmony = null; externalStop = null;
     }
     public static bool Capturing => cameraActive && !blocked && Application.isFocused && (ChordHeld() || Time.unscaledTime < captureUntil);
     public static void MigrateReset(ConfigEntry<KeyboardShortcut> reset)

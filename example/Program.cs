@@ -1,0 +1,15 @@
+// The start: loads the paint plugin from its DLL through the loader stand-in, builds the default
+// world of the game stand-in, then plays the input script (FILE, or standard input).
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+
+string game = "game", file = null;
+for (int i = 0; i < args.Length; i++)
+{
+    if (args[i] == "--game" && i + 1 < args.Length) game = args[++i];
+    else file = args[i];
+}
+Chainloader.Start(game, Path.Combine(AppContext.BaseDirectory, "NaturalPaint.dll"));
+using TextReader input = file == null ? System.Console.In : File.OpenText(file);
+new InputScript().Run(input);
