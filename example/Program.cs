@@ -2,6 +2,7 @@
 // world of the game stand-in, then plays the input script (FILE, or standard input).
 using System;
 using System.IO;
+using System.Reflection;
 using BepInEx.Bootstrap;
 
 string game = "game", file = null;
@@ -11,5 +12,10 @@ for (int i = 0; i < args.Length; i++)
     else file = args[i];
 }
 Chainloader.Start(game, Path.Combine(AppContext.BaseDirectory, "NaturalPaint.dll"));
+World.CreateDefault();
+// The script's other players run the same plugin, so they write a piece's paint under its keys.
+Type plugin = Chainloader.PluginInfos["valheim.paintyourbuild"].Instance.GetType();
+int Key(string name) => (int)plugin.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+var script = new InputScript { PaintKey = Key("PaintHash"), OpacityKey = Key("CrystalOpacityHash") };
 using TextReader input = file == null ? System.Console.In : File.OpenText(file);
-new InputScript().Run(input);
+script.Run(input);

@@ -187,6 +187,17 @@ public class Player : Humanoid
         }
         return true;
     }
+    /// <summary>The player's save: the inventory, then the known recipes and materials.</summary>
+    public void Save(ZPackage pkg)
+    {
+        m_inventory.Save(pkg);
+        foreach (HashSet<string> names in new[] { m_knownRecipes, m_knownMaterial }) { pkg.Write(names.Count); foreach (string name in names) pkg.Write(name); }
+    }
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Load(pkg);
+        foreach (HashSet<string> names in new[] { m_knownRecipes, m_knownMaterial }) { names.Clear(); for (int i = pkg.ReadInt(); i > 0; i--) names.Add(pkg.ReadString()); }
+    }
     public bool NoCostCheat() => m_noPlacementCost;
     public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
     public long GetPlayerID() => m_playerID;

@@ -170,7 +170,6 @@ public class ZoneSystem : MonoBehaviour
     private readonly HashSet<GlobalKeys> _keys = new();
     private void Awake() { instance = this; }
     public bool GetGlobalKey(GlobalKeys key) => _keys.Contains(key);
-    public void SetGlobalKey(GlobalKeys key, bool value) { if (value) _keys.Add(key); else _keys.Remove(key); }
     /// <summary>Zones are 64 metres square.</summary>
     public static Vector2s GetZone(Vector3 point) => new((int)Math.Floor((point.x + 32f) / 64f), (int)Math.Floor((point.z + 32f) / 64f));
 }

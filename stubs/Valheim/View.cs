@@ -25,7 +25,8 @@ public class GameCamera : MonoBehaviour
     }
     /// <summary>Sits a little behind the player's eye and looks where the eye looks.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateCamera(float dt)
+    private void UpdateCamera(float dt) => Follow();
+    public void Follow()
     {
         Player player = Player.m_localPlayer;
         if (!player) return;
@@ -79,14 +80,12 @@ public class EnvMan : MonoBehaviour
         SetEnv(env, dayInt, nightInt, morningInt, eveningInt, dt);
     }
     private float DayFraction() => m_smoothDayFraction;
-    /// <summary>Applies the environment's fog by time of day, its particle systems and the sun's angle.</summary>
+    /// <summary>Applies the environment's fog for the time of day and the sun's position.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
         AppliedEnvironment = env.m_name;
         AppliedFog = env.m_fogDensityDay * dayInt + env.m_fogDensityNight * nightInt + env.m_fogDensityMorning * morningInt + env.m_fogDensityEvening * eveningInt;
-        foreach (EnvSetup other in m_environments) if (other.m_psystems != null) foreach (GameObject ps in other.m_psystems) if (ps) ps.SetActive(false);
-        if (env.m_psystems != null) foreach (GameObject ps in env.m_psystems) if (ps) ps.SetActive(true);
         float sunFraction = m_smoothDayFraction;
         AppliedDayFraction = sunFraction;
     }

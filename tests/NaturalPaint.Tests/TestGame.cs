@@ -10,24 +10,35 @@ using Xunit;
 namespace NaturalPaint.Tests;
 
 /// <summary>
-/// Starts the plugin through the loader stand-in as the example does, in a fresh game folder, and
-/// plays input lines; disposing tears the world and the plugin down (OnDestroy unpatches).
+/// Starts the plugin through the loader stand-in as the example does, in a fresh game folder and
+/// the default world, and plays input lines as a script file would; disposing tears the world and
+/// the plugin down (OnDestroy unpatches).
 /// </summary>
 internal sealed class TestGame : IDisposable
 {
     internal readonly string Folder = Path.Combine(Path.GetTempPath(), "paint-test-" + Guid.NewGuid().ToString("N"));
-    private readonly InputScript _script = new();
+    private readonly InputScript _script;
 
     internal TestGame(string config = null)
     {
         if (config != null) { Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config")); File.WriteAllText(ConfigPath, config); }
         Chainloader.Start(Folder, typeof(NaturalPaintPlugin).Assembly.Location);
+        World.CreateDefault();
+        _script = new InputScript { PaintKey = NaturalPaintPlugin.PaintHash, OpacityKey = NaturalPaintPlugin.CrystalOpacityHash };
     }
 
     internal string ConfigPath => Path.Combine(Folder, "BepInEx", "config", NaturalPaintPlugin.PluginGuid + ".cfg");
     internal string[] Log => BepInEx.Logging.Logger.Lines.ToArray();
 
-    internal void Play(params string[] lines) { foreach (string line in lines) _script.Execute(line); }
+    /// <summary>Plays the lines and returns what they printed.</summary>
+    internal string Play(params string[] lines)
+    {
+        TextWriter console = System.Console.Out; var output = new StringWriter();
+        System.Console.SetOut(output);
+        try { foreach (string line in lines) _script.Execute(line); }
+        finally { System.Console.SetOut(console); }
+        return output.ToString();
+    }
 
     public void Dispose()
     {
