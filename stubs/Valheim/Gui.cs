@@ -201,6 +201,7 @@ public class InventoryGui : MonoBehaviour
     /// <summary>Chooses a recipe from the list and how many to make.</summary>
     public bool SelectRecipe(string itemName, int amount)
     {
+        UpdateCraftingPanel(false);
         Recipe recipe = m_availableRecipes.FirstOrDefault(r => r.m_item.m_itemData.m_shared.m_name == itemName);
         if (!recipe) return false;
         m_selectedRecipe = new RecipeDataPair(recipe, null);

@@ -153,7 +153,9 @@ public class InputScript
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item) ?? ObjectDB.instance.m_items.FirstOrDefault(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_name == item) ?? throw new ScriptError("no item '" + item + "'");
         Inventory inventory = chest ? chest.GetComponent<Container>()?.GetInventory() ?? throw new ScriptError("'" + chest.name + "' is no container") : Player.m_localPlayer.GetInventory();
-        if (!inventory.AddItem(World.NewItem(prefab, amount))) Print("[input] the inventory is full");
+        int size = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
+        for (int left = amount; left > 0; left -= size)
+            if (!inventory.AddItem(World.NewItem(prefab, Math.Min(left, size)))) { Print($"[input] the inventory is full: {left} {item} did not fit"); return; }
     }
 
     private void Build(string[] args)
