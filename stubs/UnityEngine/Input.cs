@@ -2,6 +2,7 @@
 // (InputSystem.Gamepad). The input script reader presses, holds and releases their controls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.InputSystem;
 
 namespace UnityEngine
@@ -22,13 +23,13 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static readonly HashSet<KeyCode> Held = new(), Tapped = new(), Now = new(), Before = new();
+        private static readonly HashSet<KeyCode> Held = new(), Tapped = new(), Now = new(), Before = new(), Down = new();
         private static Vector2 _mouseDelta, _pendingMouse;
         /// <summary>True when the last input came from the keyboard or mouse rather than the gamepad.</summary>
         public static bool MouseIsLastDevice { get; private set; } = true;
 
         public static bool GetKey(KeyCode key) => Now.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => Now.Contains(key) && !Before.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !Now.Contains(key) && Before.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
@@ -36,7 +37,7 @@ namespace UnityEngine
         /// <summary>Mouse movement this frame, in the engine's axis units.</summary>
         public static float GetAxis(string axis) => axis == "Mouse X" ? _mouseDelta.x : axis == "Mouse Y" ? _mouseDelta.y : 0f;
 
-        /// <summary>Presses a key for the next frame only.</summary>
+        /// <summary>Presses a key for the next frame only; a tap is a new press even right after another.</summary>
         public static void Tap(KeyCode key) { Tapped.Add(key); MouseIsLastDevice = true; }
         public static void Hold(KeyCode key) { Held.Add(key); MouseIsLastDevice = true; }
         public static void Release(KeyCode key) => Held.Remove(key);
@@ -45,12 +46,13 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            Now.Clear(); Now.UnionWith(Held); Now.UnionWith(Tapped); Tapped.Clear();
+            Now.Clear(); Now.UnionWith(Held); Now.UnionWith(Tapped);
+            Down.Clear(); Down.UnionWith(Tapped); Down.UnionWith(Held.Except(Before)); Tapped.Clear();
             _mouseDelta = _pendingMouse; _pendingMouse = Vector2.zero;
             Gamepad.current.BeginFrame();
         }
         internal static void EndFrame() { Before.Clear(); Before.UnionWith(Now); Gamepad.current.EndFrame(); }
-        internal static void Reset() { Held.Clear(); Tapped.Clear(); Now.Clear(); Before.Clear(); _mouseDelta = _pendingMouse = Vector2.zero; MouseIsLastDevice = true; Gamepad.current = new Gamepad(); }
+        internal static void Reset() { Held.Clear(); Tapped.Clear(); Now.Clear(); Before.Clear(); Down.Clear(); _mouseDelta = _pendingMouse = Vector2.zero; MouseIsLastDevice = true; Gamepad.current = new Gamepad(); }
     }
 }
 
@@ -58,9 +60,9 @@ namespace UnityEngine.InputSystem
 {
     public class ButtonControl
     {
-        internal bool HeldFlag, Tapped, Now, Before;
+        internal bool HeldFlag, Tapped, Now, Before, Down;
         public bool isPressed => Now;
-        public bool wasPressedThisFrame => Now && !Before;
+        public bool wasPressedThisFrame => Down;
         public bool wasReleasedThisFrame => !Now && Before;
     }
 
@@ -82,7 +84,7 @@ namespace UnityEngine.InputSystem
         public void Tap(string control) { Button(control).Tapped = true; Input.UseGamepad(); }
         public void Hold(string control) { Button(control).HeldFlag = true; Input.UseGamepad(); }
         public void Release(string control) => Button(control).HeldFlag = false;
-        internal void BeginFrame() { foreach (ButtonControl b in _buttons.Values) { b.Now = b.HeldFlag || b.Tapped; b.Tapped = false; } }
+        internal void BeginFrame() { foreach (ButtonControl b in _buttons.Values) { b.Now = b.HeldFlag || b.Tapped; b.Down = b.Tapped || b.HeldFlag && !b.Before; b.Tapped = false; } }
         internal void EndFrame() { foreach (ButtonControl b in _buttons.Values) b.Before = b.Now; foreach (var pair in _axes) _axesBefore[pair.Key] = pair.Value; }
     }
 }

@@ -237,13 +237,14 @@ public class InputScript
         {
             Print($"[screen] window {canvas.name}:");
             var buttons = canvas.GetComponentsInChildren<Button>();
-            Color usual = buttons.Select(b => b.GetComponent<Image>()?.color ?? Color.white).GroupBy(c => c).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault();
+            // A focused button is drawn in a colour that no other button of the window has.
+            var colours = buttons.Select(b => b.GetComponent<Image>()?.color ?? Color.white).GroupBy(c => c).ToDictionary(g => g.Key, g => g.Count());
             foreach (TMP_Text text in canvas.GetComponentsInChildren<TMP_Text>().Where(t => t.text.Length > 0 && !t.GetComponentInParent<Button>()))
                 Print("    " + Shown(text.text));
             foreach (Button button in buttons)
             {
                 Image swatch = button.GetComponentsInChildren<Image>().FirstOrDefault(i => i.gameObject != button.gameObject);
-                bool focused = button.GetComponent<Image>() is Image image && image && !image.color.Equals(usual);
+                bool focused = buttons.Length > 2 && button.GetComponent<Image>() is Image image && image && colours[image.color] == 1;
                 Print($"    {(focused ? "> " : "  ")}[{Shown(Label(button))}]{(swatch ? " " + Hex(swatch.color) : "")}{(button.interactable ? "" : " (disabled)")}");
             }
         }
