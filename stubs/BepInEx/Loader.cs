@@ -95,7 +95,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Message, Info }
 
     public static class Logger
     {

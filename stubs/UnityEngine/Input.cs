@@ -19,7 +19,7 @@ namespace UnityEngine
         Mouse0, Mouse1, Mouse2,
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Input
     {
@@ -32,8 +32,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !Now.Contains(key) && Before.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition { get; set; } = new(Screen.width / 2f, Screen.height / 2f, 0f);
         /// <summary>Mouse movement this frame, in the engine's axis units.</summary>
         public static float GetAxis(string axis) => axis == "Mouse X" ? _mouseDelta.x : axis == "Mouse Y" ? _mouseDelta.y : 0f;
 

@@ -20,8 +20,6 @@ namespace UnityEngine
         public static float Cos(float value) => (float)Math.Cos(value);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Asin(float value) => (float)Math.Asin(value);
-        public static float Sqrt(float value) => (float)Math.Sqrt(value);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public struct Vector2 : IEquatable<Vector2>
@@ -57,7 +55,6 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this * (1f / m) : zero; } }
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
@@ -186,7 +183,6 @@ namespace UnityEngine
         public Vector3 Translation; public Quaternion Rotation; public Vector3 Scale;
         public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) => new() { Translation = position, Rotation = rotation, Scale = scale };
-        public Vector3 MultiplyPoint(Vector3 point) => Translation + Rotation * Vector3.Scale(Scale, point);
     }
 
     public static class Random

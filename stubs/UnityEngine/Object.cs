@@ -10,8 +10,8 @@ using System.Reflection;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum PrimitiveType { Cylinder }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -30,7 +30,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object value) { }
         internal virtual void DestroyNow() { Destroyed = true; }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -82,7 +81,6 @@ namespace UnityEngine
         internal GameObject(string name, Transform transform) { this.name = name; Attach(transform); EngineLoop.Register(this); }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf { get => activeSelfField; internal set => activeSelfField = value; }
         public bool activeInHierarchy => this && activeSelfField && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -139,7 +137,7 @@ namespace UnityEngine
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>();
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>(); else go.AddComponent<CapsuleCollider>();
+            go.AddComponent<CapsuleCollider>();
             return go;
         }
 
@@ -212,7 +210,6 @@ namespace UnityEngine
                 return Methods[(type, method)] = found;
             }
         }
-        internal bool Has(string method) => Find(GetType(), method) != null;
         internal void Call(string method)
         {
             MethodInfo found = Find(GetType(), method);
@@ -252,8 +249,6 @@ namespace UnityEngine
         [SerializeField] private Vector3 m_LocalScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
         public void SetParent(Transform value) => SetParent(value, true);
         public void SetParent(Transform value, bool worldPositionStays)
@@ -278,11 +273,8 @@ namespace UnityEngine
             get => _parent != null ? _parent.rotation * m_LocalRotation : m_LocalRotation;
             set => m_LocalRotation = _parent != null ? Quaternion.Inverse(_parent.rotation) * value : value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => _parent != null ? Vector3.Scale(_parent.lossyScale, m_LocalScale) : m_LocalScale;
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -295,7 +287,6 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(m_LocalRotation) * (inParent - m_LocalPosition);
             return new Vector3(unrotated.x / m_LocalScale.x, unrotated.y / m_LocalScale.y, unrotated.z / m_LocalScale.z);
         }
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Transform Find(string path)
         {
             Transform current = this;

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public class Collider : Component
     {
@@ -106,12 +106,12 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Linear = 1 }
 
     public class AudioSource : Behaviour
     {
         public bool playOnAwake = true, loop;
-        public float spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, pitch = 1f, volume = 1f;
+        public float spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, pitch = 1f;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         public void PlayOneShot(AudioClip clip, float volumeScale)

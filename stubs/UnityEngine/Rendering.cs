@@ -8,9 +8,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextAnchor { MiddleCenter = 4 }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Camera : Behaviour
     {
@@ -99,8 +99,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture, rect = rect, name = texture ? texture.name : "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture, name = texture ? texture.name : "" };
     }
 
     public class Material : Object
@@ -123,8 +122,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, Color> Colors = new();
         public bool isEmpty => Colors.Count == 0;
         public void SetColor(int property, Color color) => Colors[property] = color;
-        public void SetColor(string property, Color color) => Colors[Shader.PropertyToID(property)] = color;
-        public Color GetColor(int property) => Colors.TryGetValue(property, out Color c) ? c : default;
         public void Clear() => Colors.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { Colors.Clear(); if (other != null) foreach (var pair in other.Colors) Colors[pair.Key] = pair.Value; }
     }

@@ -71,7 +71,7 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new(800, 600);
         public float matchWidthOrHeight;
@@ -85,11 +85,11 @@ namespace UnityEngine.UI
     }
     public class Image : Graphic { public Sprite sprite; }
 
-    public struct Navigation { public enum Mode { None, Horizontal, Vertical, Automatic, Explicit } public Mode mode; }
+    public struct Navigation { public enum Mode { None } public Mode mode; }
 
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         public bool interactable = true;
         public Graphic targetGraphic;
         public Transition transition = Transition.ColorTint;
@@ -154,7 +154,7 @@ namespace UnityEngine.EventSystems
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, MidlineLeft, Midline, MidlineRight }
+    public enum TextAlignmentOptions { Left, Center, MidlineLeft }
     public class TMP_FontAsset : UnityEngine.Object { }
     public static class TMP_Settings { public static TMP_FontAsset defaultFontAsset { get; } = new() { name = "Default" }; }
     public class TMP_Text : Graphic

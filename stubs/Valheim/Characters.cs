@@ -59,7 +59,6 @@ public class Humanoid : Character
         Transform hand = m_visual ? m_visual.transform.Find("RightHand") : null;
         if (hand) foreach (Transform child in hand) Destroy(child.gameObject);
     }
-    public void UnequipAllItems() { if (m_rightItem != null) UnequipItem(m_rightItem); }
 }
 
 public class Player : Humanoid

@@ -206,7 +206,7 @@ public class InputScript
         else
         {
             GameObject piece = Piece(new[] { target }, 0);
-            hit.m_attacker = player.GetZDOID(); hit.m_point = Centre(piece);
+            hit.m_attacker = player.GetZDOID();
             if (piece.GetComponent<WearNTear>() is WearNTear wear && wear) wear.RPC_Damage(ZNet.LocalPeer, hit);
             else if (piece.GetComponent<Destructible>() is Destructible prop && prop) prop.RPC_Damage(ZNet.LocalPeer, hit);
             else throw new ScriptError("'" + target + "' cannot be damaged");

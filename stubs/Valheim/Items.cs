@@ -31,7 +31,6 @@ public class ObjectDB : MonoBehaviour
         }
     }
     public GameObject GetItemPrefab(string name) => m_itemByHash.TryGetValue(name.GetStableHashCode(), out GameObject item) ? item : null;
-    public Recipe GetRecipe(string itemName) => m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.m_itemData.m_shared.m_name == itemName);
 }
 
 [Serializable]
@@ -46,8 +45,8 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, OneHandedWeapon, Tool = 19 }
-        public enum AnimationState { Unarmed, OneHanded }
+        public enum ItemType { Material = 1, Tool = 19 }
+        public enum AnimationState { OneHanded = 1 }
 
         [Serializable]
         public class SharedData
@@ -97,8 +96,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -148,7 +145,6 @@ public class Inventory
         Changed();
         return amount == 0;
     }
-    public void RemoveItem(ItemDrop.ItemData item) { m_inventory.Remove(item); Changed(); }
 
     private void Changed(bool updateWeight = true, bool updateEquipment = true) => m_onChanged?.Invoke();
 
@@ -249,7 +245,7 @@ public class Game : MonoBehaviour
     public static bool IsPaused() => false;
 }
 
-public enum PlayerStatType { Deaths, CraftsOrUpgrades, Builds, Crafts, Upgrades }
+public enum PlayerStatType { CraftsOrUpgrades = 1, Crafts = 3 }
 
 public class PlayerProfile
 {

@@ -34,7 +34,7 @@ public static class ZDOVars
 public class Version
 {
     /// <summary>Inventory save formats; from 108 on the item count is written as an unsigned short.</summary>
-    public enum Item { Durability = 104, Crafter = 105, Variant = 106, WorldLevel = 107, ShortCount = 108 }
+    public enum Item { ShortCount = 108 }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -65,7 +65,6 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => _bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
     public void Set(int hash, int value, bool okForNotOwner = false) => _ints[hash] = value;
     public void Set(int hash, float value) => _floats[hash] = value;
-    public void Set(int hash, bool value) => _ints[hash] = value ? 1 : 0;
     public void Set(int hash, byte[] value) => _bytes[hash] = value;
     public bool IsOwner() => Owner == ZNet.LocalPeer;
 }
@@ -75,7 +74,6 @@ public class ZNet : MonoBehaviour
     public const long LocalPeer = 1, OtherPeer = 2;
     public static ZNet instance;
     private void Awake() { instance = this; }
-    public long GetUID() => LocalPeer;
 }
 
 public class ZNetView : MonoBehaviour
@@ -134,7 +132,6 @@ public class ZNetScene : MonoBehaviour
         try { return UnityEngine.Object.Instantiate(prefab, position, rotation); }
         finally { ZNetView.m_initZDO = null; }
     }
-    internal IEnumerable<ZNetView> Instances => m_instances.Values;
 }
 
 public class ZPackage
@@ -159,7 +156,7 @@ public class ZPackage
     public byte[] GetArray() { _writer.Flush(); return _stream.ToArray(); }
 }
 
-public enum GlobalKeys { NoCraftCost, NoBuildCost, PlayerDamage }
+public enum GlobalKeys { NoCraftCost }
 
 public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } }
 public struct Vector2s { public short x, y; public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; } }

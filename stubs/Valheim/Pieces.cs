@@ -39,7 +39,6 @@ public class HitData
 
     public DamageTypes m_damage;
     public int m_toolTier;
-    public Vector3 m_point;
     public ZDOID m_attacker;
 
     public HitData Clone() => (HitData)MemberwiseClone();
@@ -58,6 +57,22 @@ public class HitData
         m_damage.m_pickaxe = Scale(m_damage.m_pickaxe, modifiers.m_pickaxe); m_damage.m_fire = Scale(m_damage.m_fire, modifiers.m_fire);
         significantModifier = strongest;
     }
+    /// <summary>
+    /// The owner applies the hit to the saved health, after resistances and the tool tier; an
+    /// object whose saved health is already spent ignores it. True when this hit spends it.
+    /// </summary>
+    internal bool Lowers(ZNetView view, float maxHealth, DamageModifiers modifiers, int minToolTier, bool alwaysAllowTierZero)
+    {
+        if (!view || !view.IsValid() || !view.IsOwner()) return false;
+        float health = view.GetZDO().GetFloat(ZDOVars.s_health, maxHealth);
+        if (health <= 0f) return false;
+        HitData damage = Clone();
+        damage.ApplyResistance(modifiers, out _);
+        if (!damage.CheckToolTier(minToolTier, alwaysAllowTierZero)) return false;
+        health -= damage.GetTotalDamage();
+        view.GetZDO().Set(ZDOVars.s_health, health);
+        return health <= 0f;
+    }
     public bool CheckToolTier(int minToolTier, bool alwaysAllowTierZero = false) => m_toolTier >= minToolTier || alwaysAllowTierZero && minToolTier <= 0;
     /// <summary>The character behind the hit, found by its network id.</summary>
     public Character GetAttacker()
@@ -69,7 +84,7 @@ public class HitData
 
 public class WearNTear : MonoBehaviour
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient, Timberwood, Ice }
+    public enum MaterialType { Wood, Stone, Iron, Marble }
 
     public MaterialType m_materialType;
     public float m_health = 100f;
@@ -90,20 +105,8 @@ public class WearNTear : MonoBehaviour
 
     public float GetHealthPercentage() => m_nview && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health) : 1f;
 
-    /// <summary>The owner applies a hit: a piece whose saved health is already spent ignores it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);
-        if (health <= 0f) return;
-        HitData damage = hit.Clone();
-        damage.ApplyResistance(m_damages, out _);
-        if (!damage.CheckToolTier(m_minToolTier, true)) return;
-        health -= damage.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) Destroy(hit);
-    }
+    public void RPC_Damage(long sender, HitData hit) { if (hit.Lowers(m_nview, m_health, m_damages, m_minToolTier, true)) Destroy(hit); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {
@@ -136,18 +139,7 @@ public class Destructible : MonoBehaviour
     private ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);
-        if (health <= 0f) return;
-        HitData damage = hit.Clone();
-        damage.ApplyResistance(m_damages, out _);
-        if (!damage.CheckToolTier(m_minToolTier)) return;
-        health -= damage.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) Destroy(hit);
-    }
+    public void RPC_Damage(long sender, HitData hit) { if (hit.Lowers(m_nview, m_health, m_damages, m_minToolTier, false)) Destroy(hit); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hit = null) => ZNetScene.instance.Destroy(gameObject);
 }
