@@ -14,8 +14,7 @@ for (int i = 0; i < args.Length; i++)
 Chainloader.Start(game, Path.Combine(AppContext.BaseDirectory, "NaturalPaint.dll"));
 World.CreateDefault();
 // The script's other players run the same plugin, so they write a piece's paint under its keys.
-Type plugin = Chainloader.PluginInfos["valheim.paintyourbuild"].Instance.GetType();
-int Key(string name) => (int)plugin.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+int Key(string name) => (int)typeof(NaturalPaintPlugin).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 var script = new InputScript { PaintKey = Key("PaintHash"), OpacityKey = Key("CrystalOpacityHash") };
 using TextReader input = file == null ? System.Console.In : File.OpenText(file);
 script.Run(input);

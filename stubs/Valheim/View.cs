@@ -111,7 +111,7 @@ public class DistantFogEmitter : MonoBehaviour
 
 public class ParticleMist : MonoBehaviour
 {
-    /// <summary>Mistlands mist drifts slowly with the wind.</summary>
+    /// <summary>The mist drifts slowly with the wind.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { transform.position += new Vector3(.1f, 0f, 0f) * Time.deltaTime; }
 }

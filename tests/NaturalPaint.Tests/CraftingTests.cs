@@ -68,7 +68,7 @@ public class CraftingTests
         Assert.Equal(2, error.InnerExceptions.Count);
     }
 
-    private sealed class Item { public bool m_cheated; }
+    private sealed class Item { public bool m_cheated = false; }
     private enum Stat { CraftsOrUpgrades, Crafts }
     private static class Vars { public static int s_cheated = 42; }
     private sealed class Profile
