@@ -39,7 +39,7 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; protected init; }
         public Type SettingType { get; protected init; }
         public object DefaultValue { get; protected init; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -56,7 +56,7 @@ namespace BepInEx.Configuration
             get => _value;
             set { value = Clamp(value); if (Equals(_value, value)) return; _value = value; _file.Changed(); }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
         internal void Load(T value) => _value = Clamp(value);
         private T Clamp(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
     }

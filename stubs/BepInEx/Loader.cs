@@ -56,7 +56,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject ManagerObject;
 
         /// <summary>
         /// Starts logging into the game folder, then finds every BaseUnityPlugin type with

@@ -121,7 +121,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Application.Log(message?.ToString(), LogType.Log);
         public static void LogWarning(object message) => Application.Log(message?.ToString(), LogType.Warning);
-        public static void LogError(object message) => Application.Log(message?.ToString(), LogType.Error);
         public static void LogException(Exception error) => Application.Log(error.ToString(), LogType.Exception);
     }
 

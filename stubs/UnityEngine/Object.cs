@@ -69,7 +69,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -168,7 +167,6 @@ namespace UnityEngine
         public string tag => gameObjectField.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.Components.Where(c => c).OfType<T>().ToArray();
         public T GetComponentInParent<T>()
         {
@@ -248,7 +246,7 @@ namespace UnityEngine
         [SerializeField] private Quaternion m_LocalRotation = Quaternion.identity;
         [SerializeField] private Vector3 m_LocalScale = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform parent => _parent;
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
         public void SetParent(Transform value) => SetParent(value, true);
         public void SetParent(Transform value, bool worldPositionStays)

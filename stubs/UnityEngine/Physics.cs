@@ -124,7 +124,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object { public AudioMixer audioMixer; }
+    public class AudioMixerGroup : Object { }
     public class AudioMixer : Object
     {
         public readonly System.Collections.Generic.List<AudioMixerGroup> Groups = new();

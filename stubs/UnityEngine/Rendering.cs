@@ -114,7 +114,7 @@ namespace UnityEngine
         public Color GetColor(string property) => GetColor(Shader.PropertyToID(property));
         public void SetColor(string property, Color color) => _properties[Shader.PropertyToID(property)] = color;
         public void SetTexture(string property, Texture texture) => _properties[Shader.PropertyToID(property)] = texture;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Color color => GetColor("_Color");
     }
 
     public sealed class MaterialPropertyBlock

@@ -133,7 +133,7 @@ namespace UnityEngine.EventSystems
 
     public class EventSystem : MonoBehaviour
     {
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; private set; }
         public GameObject currentSelectedGameObject { get; private set; }
         private void OnEnable() { current = this; }
         private void OnDisable() { if (current == this) current = null; }

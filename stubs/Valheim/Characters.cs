@@ -9,17 +9,13 @@ using UnityEngine;
 
 public interface IDoodadController { }
 
-public class ZSyncAnimation : MonoBehaviour
-{
-    public readonly List<string> m_triggers = new();
-    public void SetTrigger(string name) => m_triggers.Add(name);
-}
+/// <summary>The stand-in has no animator, so a trigger starts no animation.</summary>
+public class ZSyncAnimation : MonoBehaviour { public void SetTrigger(string name) { } }
 
 public class Character : MonoBehaviour
 {
     public Action<float, Character> m_onDamaged;
     public float m_health = 100f;
-    public string m_name = "";
     protected ZNetView m_nview;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool IsDead() => m_health <= 0f;

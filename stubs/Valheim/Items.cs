@@ -89,11 +89,10 @@ public class Recipe : ScriptableObject
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new();
     public Action m_onChanged;
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
@@ -184,13 +183,11 @@ public class Inventory
     }
 }
 
+/// <summary>The stand-in has no effect prefabs, so an effect list spawns nothing.</summary>
 [Serializable]
 public class EffectList
 {
-    public GameObject[] m_effectPrefabs = Array.Empty<GameObject>();
-    /// <summary>Spawns each effect prefab at the point.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
-        => m_effectPrefabs.Where(p => p).Select(p => UnityEngine.Object.Instantiate(p, basePos, baseRot)).ToArray();
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) => Array.Empty<GameObject>();
 }
 
 public class CraftingStation : MonoBehaviour

@@ -12,13 +12,13 @@ public class Piece : MonoBehaviour
     [Serializable]
     public class Requirement { public ItemDrop m_resItem; public int m_amount = 1, m_amountPerLevel; public bool m_recover = true; }
 
-    internal static readonly List<Piece> s_allPieces = new();
     public string m_name = "";
 
+    /// <summary>The stand-in piece keeps no registry of its own; the plugin patches these.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { s_allPieces.Add(this); }
+    private void Awake() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnDestroy() { s_allPieces.Remove(this); }
+    private void OnDestroy() { }
 }
 
 public class HitData

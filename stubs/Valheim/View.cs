@@ -74,12 +74,11 @@ public class EnvMan : MonoBehaviour
         m_smoothDayFraction = Mathf.Repeat(m_smoothDayFraction + dt / m_dayLengthSec, 1f);
         EnvSetup env = m_environments.Find(e => e.m_name == m_currentEnvName) ?? (m_environments.Count > 0 ? m_environments[0] : null);
         if (env == null) return;
-        float day = DayFraction();
+        float day = m_smoothDayFraction;
         float dayInt = Mathf.Clamp01(1f - Math.Abs(day - .5f) * 4f), nightInt = Mathf.Clamp01(Math.Abs(day - .5f) * 4f - 1f);
         float morningInt = day < .5f ? 1f - dayInt - nightInt : 0f, eveningInt = day >= .5f ? 1f - dayInt - nightInt : 0f;
         SetEnv(env, dayInt, nightInt, morningInt, eveningInt, dt);
     }
-    private float DayFraction() => m_smoothDayFraction;
     /// <summary>Applies the environment's fog for the time of day and the sun's position.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)

@@ -56,7 +56,7 @@ public static class World
         view.GetComponent<GameCamera>().m_skyCamera = sky.GetComponent<Camera>();
 
         var mixer = new AudioMixer { name = "Master" };
-        foreach (string group in new[] { "Master", "SFX", "GUI" }) mixer.Groups.Add(new AudioMixerGroup { name = group, audioMixer = mixer });
+        foreach (string group in new[] { "Master", "SFX", "GUI" }) mixer.Groups.Add(new AudioMixerGroup { name = group });
         var audio = new GameObject("AudioMan").AddComponent<AudioMan>();
         audio.m_masterMixer = mixer; audio.m_guiMixer = mixer.Groups[2];
 
@@ -86,7 +86,7 @@ public static class World
         new GameObject("RightHand").transform.SetParent(visual.transform, false);
         go.AddComponent<ZNetView>(); go.AddComponent<ZSyncAnimation>();
         Player player = go.AddComponent<Player>();
-        player.m_eye = go.transform.Find("EyePos"); player.m_visual = visual; player.m_name = "Ragnhild";
+        player.m_eye = go.transform.Find("EyePos"); player.m_visual = visual;
         go.AddComponent<PlayerController>();
         Player.m_localPlayer = player;
         go.SetActive(true);

@@ -16,7 +16,6 @@ public class BatchTests
             "build stone_wall_2x1 s1 4 0 -6", "build wood_wall wA -3 0 -3", "set f1 paint 1", "set f2 paint 3", "set s1 paint 16", "set wA paint 1", "button Hotbar2", "goto 1 0 -2.5");
         return game;
     }
-    private static int Paint(Vector3 at) => UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Single(v => v.GetComponent<Piece>() && v.transform.position == at).GetZDO().GetInt(NaturalPaintPlugin.PaintHash);
 
     [Fact]
     public void ClearHouseColoursClearsOnlyTheConnectedPiecesOfTheAimedMaterial()
@@ -25,7 +24,7 @@ public class BatchTests
         game.Play("aim f1", "key P", "click Clear house colours", "wait 1");
         Assert.Contains(game.Log, line => line.Contains("[paint.batch.preview] material=Wood; selected=2"));
         Assert.Contains("Clear: 2 changed, 0 skipped, 0 stopped. Undo remaining: 2.", game.Play("key Return", "wait 1"));
-        Assert.Equal((0, 0, 16, 1), (Paint(new(0, 0, -6)), Paint(new(2, 0, -6)), Paint(new(4, 0, -6)), Paint(new(-3, 0, -3))));
+        Assert.Equal((0, 0, 16, 1), (TestGame.SavedPaint(new(0, 0, -6)), TestGame.SavedPaint(new(2, 0, -6)), TestGame.SavedPaint(new(4, 0, -6)), TestGame.SavedPaint(new(-3, 0, -3))));
     }
 
     [Fact]
@@ -35,7 +34,7 @@ public class BatchTests
         game.Play("key P", "click Multi-paint", "wait 0.5", "aim fA", "button Attack", "aim fB", "wait 0.5", "button Attack");
         Assert.Contains("This finish cannot paint Stone.", game.Play("aim s1", "wait 0.5", "button Attack"));
         game.Play("wait 0.5", "key Return", "click Edit selection", "aim fB", "wait 0.5", "button Attack", "wait 0.5", "key Return", "wait 0.5", "key Return", "wait 1");
-        Assert.Equal((2, 0, 16), (Paint(new(0, 0, -4)), Paint(new(2, 0, -4)), Paint(new(4, 0, -6))));
+        Assert.Equal((2, 0, 16), (TestGame.SavedPaint(new(0, 0, -4)), TestGame.SavedPaint(new(2, 0, -4)), TestGame.SavedPaint(new(4, 0, -6))));
     }
 
     [Fact]
@@ -44,9 +43,9 @@ public class BatchTests
         using TestGame game = House();
         game.Play("aim f1", "key P", "click Clear house colours", "wait 1", "key Return", "wait 1");
         game.Play("key P", "click Undo last batch", "wait 0.5");
-        Assert.Equal((0, 0), (Paint(new(0, 0, -6)), Paint(new(2, 0, -6))));
+        Assert.Equal((0, 0), (TestGame.SavedPaint(new(0, 0, -6)), TestGame.SavedPaint(new(2, 0, -6))));
         Assert.Contains("Restore: 2 changed", game.Play("click Confirm", "wait 1"));
-        Assert.Equal((1, 3), (Paint(new(0, 0, -6)), Paint(new(2, 0, -6))));
+        Assert.Equal((1, 3), (TestGame.SavedPaint(new(0, 0, -6)), TestGame.SavedPaint(new(2, 0, -6))));
     }
 
     [Fact]

@@ -10,19 +10,16 @@ namespace NaturalPaint.Tests;
 
 public class PaintingTests
 {
-    private static Color Tinted(Color base_, Finish finish) => new(base_.r * finish.R, base_.g * finish.G, base_.b * finish.B, base_.a);
-    private static void Near(Color expected, Color actual) => Assert.True(Math.Abs(expected.r - actual.r) + Math.Abs(expected.g - actual.g) + Math.Abs(expected.b - actual.b) + Math.Abs(expected.a - actual.a) < .01f, $"{expected} != {actual}");
-    private static GameObject Piece(string prefabClone) => UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Single(p => p.name == prefabClone).gameObject;
 
     [Fact]
     public void AttackPaintsTheAimedPieceWithTheSelectedFinish()
     {
         using var game = new TestGame();
         game.Play("give Paintbrush 1", "build wood_wall wall1 2 0 2", "button Hotbar2", "aim wall1", "button Attack");
-        GameObject wall = Piece("wood_wall(Clone)");
+        GameObject wall = TestGame.PieceAt(new(2, 0, 2));
         Assert.Equal(2, wall.GetComponent<ZNetView>().GetZDO().GetInt(NaturalPaintPlugin.PaintHash));
         Renderer renderer = wall.GetComponentsInChildren<Renderer>().Single();
-        Near(Tinted(renderer.sharedMaterial.color, Palette.Get(2)), renderer.DrawnColor(0));
+        TestGame.Near(TestGame.Tinted(renderer.sharedMaterial.color, 2), renderer.DrawnColor(0));
         Assert.Contains(game.Log, line => line.Contains("[paint.ok] piece=wood_wall(Clone)"));
         Assert.Single(EngineLoop.SoundsStarted);
         Assert.Contains("This piece already uses " + Palette.Get(2).Name, game.Play("wait 0.5", "button Attack"));
@@ -37,12 +34,12 @@ public class PaintingTests
         Assert.Equal("Paint · " + Palette.Get(2).Name, hud.m_buildSelection.text);
         Assert.Contains("Preview: " + Palette.Get(2).Name, hud.m_hoverName.text);
         Assert.Contains(UnityEngine.Object.FindObjectsByType<HotkeyBar>(FindObjectsSortMode.None).Single().Slots, slot => slot.Label == "Paintbrush" && slot.Equipped);
-        Renderer renderer = Piece("wood_wall(Clone)").GetComponentsInChildren<Renderer>().Single();
-        Near(Tinted(renderer.sharedMaterial.color, Palette.Get(2)), renderer.DrawnColor(0));
+        Renderer renderer = TestGame.PieceAt(new(2, 0, 2)).GetComponentsInChildren<Renderer>().Single();
+        TestGame.Near(TestGame.Tinted(renderer.sharedMaterial.color, 2), renderer.DrawnColor(0));
 
         game.Play("ward 2 0 2 3", "frames 1");
         Assert.Equal("Protected by a ward", hud.m_pieceDescription.text);
-        Near(renderer.sharedMaterial.color, renderer.DrawnColor(0));
+        TestGame.Near(renderer.sharedMaterial.color, renderer.DrawnColor(0));
 
         game.Play("goto 0 0 -20", "aim wall1");
         Assert.StartsWith("Aim at a building piece or furniture within 5 metres", hud.m_pieceDescription.text);
@@ -53,11 +50,11 @@ public class PaintingTests
     {
         using var game = new TestGame("[Palette]\nSelectedFinish = 91\nCrystalOpacity = 0.5\n");
         game.Play("give Paintbrush 1", "build piece_crystal_wall glass1 -4 0 -3", "button Hotbar2", "goto -2 0 -1", "aim glass1", "button Attack");
-        GameObject glass = Piece("piece_crystal_wall(Clone)");
+        GameObject glass = TestGame.PieceAt(new(-4, 0, -3));
         Assert.Equal(.5f, glass.GetComponent<ZNetView>().GetZDO().GetFloat(NaturalPaintPlugin.CrystalOpacityHash, -1f));
         Renderer renderer = glass.GetComponentsInChildren<Renderer>().Single();
         Assert.Equal(.5f, renderer.DrawnColor(1).a, 3);
-        Near(renderer.sharedMaterials[0].color, renderer.DrawnColor(0));
+        TestGame.Near(renderer.sharedMaterials[0].color, renderer.DrawnColor(0));
     }
 
     private sealed class Store : IPaintStore
@@ -121,7 +118,7 @@ public class PaintingTests
 
         using var game = new TestGame();
         game.Play("build fire_pit pit1 2 0 2", "frames 1");
-        Assert.Equal(PaintMaterial.Stone, NaturalPaintPlugin.ClassifyPiece(Piece("fire_pit(Clone)").GetComponent<global::Piece>()));
+        Assert.Equal(PaintMaterial.Stone, NaturalPaintPlugin.ClassifyPiece(TestGame.PieceAt(new(2, 0, 2)).GetComponent<global::Piece>()));
     }
     private static bool SurfaceRules(PaintMaterial kind, string material, string path, string shader, int queue, string piece)
         => PaintFixtureSupport.SurfaceRules.Paintable((int)kind, material, path, shader, queue, piece);

@@ -15,14 +15,13 @@ public class PaletteTests
         game.Play("give Paintbrush 1", "build wood_wall wall1 2 0 2", "button Hotbar2", "aim wall1", "key P");
         Assert.True(NaturalPaintPlugin.PaletteOpen);
         game.Play("key RightArrow", "key DownArrow", "key Equals", "button Attack", "key Tab");
-        Assert.Equal(0, Piece("wood_wall(Clone)").GetComponent<ZNetView>().GetZDO().GetInt(NaturalPaintPlugin.PaintHash));
+        Assert.Equal(0, TestGame.SavedPaint(new(2, 0, 2)));
         Assert.False(InventoryGui.IsVisible());
         int focused = PaletteLayout.FinishAt(0, 1, PaletteLayout.Move(PaletteLayout.Move(0, 1, 0), 0, 1));
         Assert.Contains("Selected: " + Palette.Get(focused).Name, game.Play("key Return"));
         Assert.False(NaturalPaintPlugin.PaletteOpen);
         Assert.Contains("SelectedFinish = " + focused, File.ReadAllText(game.ConfigPath));
     }
-    private static GameObject Piece(string name) => Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Single(p => p.name == name).gameObject;
 
     [Fact]
     public void PagesHoldWholeSetsAndNavigationWrapsAndClamps()

@@ -40,6 +40,12 @@ internal sealed class TestGame : IDisposable
         return output.ToString();
     }
 
+    internal static GameObject PieceAt(Vector3 at) => UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).SingleOrDefault(p => p.transform.position == at)?.gameObject;
+    internal static int SavedPaint(Vector3 at) => PieceAt(at).GetComponent<ZNetView>().GetZDO().GetInt(NaturalPaintPlugin.PaintHash);
+    /// <summary>What the plugin draws for a finish: the slot's base colour times the finish.</summary>
+    internal static Color Tinted(Color base_, int finish) { var f = NaturalPaintLogic.Palette.Get(finish); return new Color(base_.r * f.R, base_.g * f.G, base_.b * f.B, base_.a); }
+    internal static void Near(Color expected, Color actual) => Assert.True(Mathf.Abs(expected.r - actual.r) + Mathf.Abs(expected.g - actual.g) + Mathf.Abs(expected.b - actual.b) + Mathf.Abs(expected.a - actual.a) < .01f, $"{expected} != {actual}");
+
     public void Dispose()
     {
         Chainloader.Stop();

@@ -13,26 +13,24 @@ public class WorldTests
         game.Play("give Paintbrush 1", "build wood_wall wall1 2 0 2", "build piece_chest_wood chest1 -2 0 2", "button Hotbar2", "frames 2");
         return game;
     }
-    private static GameObject Find(Vector3 at) => UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).SingleOrDefault(p => p.transform.position == at)?.gameObject;
     private static Color Drawn(GameObject piece) => piece.GetComponentsInChildren<Renderer>().Single().DrawnColor(0);
-    private static Color Tinted(GameObject piece, int finish) { Color c = piece.GetComponentsInChildren<Renderer>().Single().sharedMaterial.color; Finish f = Palette.Get(finish); return new Color(c.r * f.R, c.g * f.G, c.b * f.B, c.a); }
-    private static void Near(Color expected, Color actual) => Assert.True(Mathf.Abs(expected.r - actual.r) + Mathf.Abs(expected.g - actual.g) + Mathf.Abs(expected.b - actual.b) < .01f, $"{expected} != {actual}");
+    private static Color Tinted(GameObject piece, int finish) => TestGame.Tinted(piece.GetComponentsInChildren<Renderer>().Single().sharedMaterial.color, finish);
 
     [Fact]
     public void PaintFollowsStreamingRemoteChangesHighlightsMaterialSwapsAndDestruction()
     {
         using TestGame game = WithBrush();
         game.Play("build wood_wall w5 4 0 4 5", "frames 5");
-        Near(Tinted(Find(new(4, 0, 4)), 5), Drawn(Find(new(4, 0, 4))));
-        GameObject wall = Find(new(2, 0, 2));
+        TestGame.Near(Tinted(TestGame.PieceAt(new(4, 0, 4)), 5), Drawn(TestGame.PieceAt(new(4, 0, 4))));
+        GameObject wall = TestGame.PieceAt(new(2, 0, 2));
         game.Play("set wall1 paint 7", "wait 1");
-        Near(Tinted(wall, 7), Drawn(wall));
+        TestGame.Near(Tinted(wall, 7), Drawn(wall));
         game.Play("highlight wall1");
-        Near(wall.GetComponentsInChildren<Renderer>().Single().sharedMaterial.color, Drawn(wall));
+        TestGame.Near(wall.GetComponentsInChildren<Renderer>().Single().sharedMaterial.color, Drawn(wall));
         game.Play("wait 1");
-        Near(Tinted(wall, 7), Drawn(wall));
+        TestGame.Near(Tinted(wall, 7), Drawn(wall));
         game.Play("wet wall1");
-        Near(Tinted(wall, 7), Drawn(wall));
+        TestGame.Near(Tinted(wall, 7), Drawn(wall));
         game.Play("destroy w5", "wait 1");
         Assert.DoesNotContain(game.Log, line => line.Contains("error", System.StringComparison.OrdinalIgnoreCase));
     }
@@ -43,23 +41,23 @@ public class WorldTests
         using TestGame game = WithBrush();
         game.Play("set wall1 health 0", "aim wall1", "damage wall1 50");
         Assert.Contains(game.Log, line => line.Contains("[paint.recovery.ok] Removed stranded zero-health object wood_wall(Clone)"));
-        Assert.Null(Find(new(2, 0, 2)));
+        Assert.Null(TestGame.PieceAt(new(2, 0, 2)));
     }
 
     [Fact]
     public void RecoveryRefusesHealthyPiecesOtherAttackersFullContainersAndNestedNetworkObjects()
     {
         using TestGame game = WithBrush();
-        WearNTear wall = Find(new(2, 0, 2)).GetComponent<WearNTear>();
+        WearNTear wall = TestGame.PieceAt(new(2, 0, 2)).GetComponent<WearNTear>();
         var hit = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 50f }, m_attacker = Player.m_localPlayer.GetZDOID() };
         game.Play("set wall1 health 50");
         Assert.False(PaintDestructionRecovery.TryRecover(wall, hit));
         game.Play("set wall1 health 0", "give Wood 5 chest1", "set chest1 health 0");
         Assert.False(PaintDestructionRecovery.TryRecover(wall, new HitData { m_damage = hit.m_damage }));
-        Assert.False(PaintDestructionRecovery.TryRecover(Find(new(-2, 0, 2)).GetComponent<WearNTear>(), hit));
+        Assert.False(PaintDestructionRecovery.TryRecover(TestGame.PieceAt(new(-2, 0, 2)).GetComponent<WearNTear>(), hit));
         var nested = new GameObject("nested"); nested.transform.SetParent(wall.transform, false); nested.AddComponent<ZNetView>();
         Assert.False(PaintDestructionRecovery.TryRecover(wall, hit));
-        Assert.NotNull(Find(new(2, 0, 2)));
+        Assert.NotNull(TestGame.PieceAt(new(2, 0, 2)));
     }
 
     [Fact]
