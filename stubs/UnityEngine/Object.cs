@@ -86,8 +86,7 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (activeSelfField == value) return;
-            bool before = activeInHierarchy;
-            List<Behaviour> enabled = before ? EnabledBehaviours().ToList() : null;
+            List<Behaviour> enabled = EnabledBehaviours().ToList();
             activeSelfField = value;
             if (value) Activate();
             else foreach (Behaviour behaviour in enabled) behaviour.Call("OnDisable");

@@ -21,6 +21,7 @@ public class BatchTests
     public void ClearHouseColoursClearsOnlyTheConnectedPiecesOfTheAimedMaterial()
     {
         using TestGame game = House();
+        game.Play("aim f1", "key P", "click Clear house colours", "wait 1", "key Escape", "frames 2", "key Escape", "wait 0.5");
         game.Play("aim f1", "key P", "click Clear house colours", "wait 1");
         Assert.Contains(game.Log, line => line.Contains("[paint.batch.preview] material=Wood; selected=2"));
         Assert.Contains("Clear: 2 changed, 0 skipped, 0 stopped. Undo remaining: 2.", game.Play("key Return", "wait 1"));
