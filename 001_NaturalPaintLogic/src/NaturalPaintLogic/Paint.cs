@@ -12,7 +12,8 @@ namespace NaturalPaintLogic
     internal enum Outcome { Success, MissingResource, FullInventory, Failed }
     /// <summary>
     /// The value order must stay the same as PaintFixtureSupport.PaintMaterial. Kinds pass between
-    /// the two as int, and Unsupported must stay 0.
+    /// the two as int, and Unsupported must stay 0. None is the rules' name for that same 0 value,
+    /// so a label without a known kind reaches the support and renderer fallbacks.
     /// </summary>
     internal enum PaintMaterial { Unsupported, Wood, Stone, CoreWood, FineWood, Darkwood, Ashwood, YggdrasilWood, Timberwood, Scalewood, Marble, Grausten, Metal, Flametal, Crystal, Ice, Thatch, None = Unsupported }
     internal interface IPaintStore { bool CanWrite { get; } int FinishId { get; set; } }
