@@ -287,12 +287,12 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     if (ZInput.GetKey(KeyCode.PageUp)) _flightFov -= 25f * dt; if (ZInput.GetKey(KeyCode.PageDown)) _flightFov += 25f * dt; _flightFov = Mathf.Clamp(_flightFov, 25f, 75f);
     _flightRotation = Quaternion.Euler(_flightPitch, _flightYaw, 0f);
     float inputRight = (ZInput.GetButton("Right") ? 1 : 0) - (ZInput.GetButton("Left") ? 1 : 0) + BrushCameraCompatibility.StickInput.LeftStickX();
-    float inputLook = (ZInput.GetButton("Forward") ? 1 : 0) - (ZInput.GetButton("Backward") ? 1 : 0) - BrushCameraCompatibility.StickInput.LeftStickY();
+    float inputForward = (ZInput.GetButton("Forward") ? 1 : 0) - (ZInput.GetButton("Backward") ? 1 : 0) - BrushCameraCompatibility.StickInput.LeftStickY();
     float inputUp = (ZInput.GetButton("Jump") || ZInput.GetButton("JoyJump") ? 1f : 0f) - (ZInput.GetButton("Crouch") || ZInput.GetButton("JoyCrouch") ? 1f : 0f);
     // Input is normalised before and after the view-relative turn, so diagonal or combined input
     // is no faster than one axis.
-    CameraMath.NormalizeInput(ref inputRight, ref inputUp, ref inputLook);
-    MovementVector move = CameraMath.ViewRelativeMovement(_flightYaw, _flightPitch, inputRight, inputUp, inputLook);
+    CameraMath.NormalizeInput(ref inputRight, ref inputUp, ref inputForward);
+    MovementVector move = CameraMath.ViewRelativeMovement(_flightYaw, _flightPitch, inputRight, inputUp, inputForward);
     CameraMath.NormalizeInput(ref move.X, ref move.Y, ref move.Z);
     // Example: MoveSpeed 6 with Run at FastMultiplier 2 gives 12 m/s.
     float speed = CameraMath.Clamp(_cameraSpeed.Value, 6f, 1f, 15f) * (ZInput.GetButton("Run") || ZInput.GetButton("JoyRun") ? CameraMath.Clamp(_cameraFast.Value, 2f, 1f, 3f) : 1f);
@@ -439,10 +439,9 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
         // The preview is shown only where the player may build. Ward-protected pieces get no
         // preview.
         if (PrivateArea.CheckAccess(target.Piece.transform.position, 0f, false, false)) {
-          // Despite the name, this is true when the selected finish suits the target's material.
-          bool empty = NaturalPaintLogic.MaterialRules.Accepts(target.Kind, SelectedFinish.Id);
+          bool accepted = NaturalPaintLogic.MaterialRules.Accepts(target.Kind, SelectedFinish.Id);
           SetPreview(target.Piece, SelectedFinish.Id, _selectedOpacity.Value);
-          hud.m_pieceDescription.text = (empty ? "Preview · Click / attack to apply" : "Select a " + target.Kind.ToString().ToLowerInvariant() + " finish") + "\nRight-click / P: palette · " + _cameraKey.Value + ": free camera";
+          hud.m_pieceDescription.text = (accepted ? "Preview · Click / attack to apply" : "Select a " + target.Kind.ToString().ToLowerInvariant() + " finish") + "\nRight-click / P: palette · " + _cameraKey.Value + ": free camera";
         } else { ClearPreview(); hud.m_pieceDescription.text = "Protected by a ward"; }
       } else {
         ClearHover();
@@ -855,19 +854,19 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     NaturalPaintLogic.PaintMaterial material = NaturalPaintLogic.MaterialRules.Classify(type, piece.name, false, false); if (material != NaturalPaintLogic.PaintMaterial.Unsupported) return (NaturalPaintLogic.PaintMaterial)PaintFixtureSupport.SurfaceSupport.RefineKind((int)material, piece);
     bool wood = false, stone = false;
     // Only renderers owned by this piece, not nested ones, decide whether it is wood or stone.
-    foreach (Renderer renderer in piece.GetComponentsInChildren<Renderer>(true)) { if (renderer.GetComponentInParent<Piece>() != piece) continue; foreach (Material material2 in renderer.sharedMaterials) if (material2) { wood |= NaturalPaintLogic.MaterialRules.WoodLabel(material2.name) && NaturalPaintLogic.MaterialRules.PaintableSlot(NaturalPaintLogic.PaintMaterial.Wood, material2.name, renderer.name); stone |= NaturalPaintLogic.MaterialRules.StoneLabel(material2.name) && NaturalPaintLogic.MaterialRules.PaintableSlot(NaturalPaintLogic.PaintMaterial.Stone, material2.name, renderer.name); } }
+    foreach (Renderer renderer in piece.GetComponentsInChildren<Renderer>(true)) { if (renderer.GetComponentInParent<Piece>() != piece) continue; foreach (Material slotMaterial in renderer.sharedMaterials) if (slotMaterial) { wood |= NaturalPaintLogic.MaterialRules.WoodLabel(slotMaterial.name) && NaturalPaintLogic.MaterialRules.PaintableSlot(NaturalPaintLogic.PaintMaterial.Wood, slotMaterial.name, renderer.name); stone |= NaturalPaintLogic.MaterialRules.StoneLabel(slotMaterial.name) && NaturalPaintLogic.MaterialRules.PaintableSlot(NaturalPaintLogic.PaintMaterial.Stone, slotMaterial.name, renderer.name); } }
     return (NaturalPaintLogic.PaintMaterial)PaintFixtureSupport.SurfaceSupport.RefineKind((int)NaturalPaintLogic.MaterialRules.Classify(type, piece.name, wood, stone), piece);
   }
   internal struct BrushTarget { internal Piece Piece; internal WearNTear Wear; internal NaturalPaintLogic.PaintMaterial Kind; internal Vector3 Point; }
   internal static bool TryGetBrushTarget(Player player, out BrushTarget target) {
-    target = default; var gamera = GameCamera.instance; if (!player || !gamera) return false;
+    target = default; var gameCamera = GameCamera.instance; if (!player || !gameCamera) return false;
     // Normal reach is at most 5 m. In the painting camera it is the configured 50 m.
     float reach = Instance && Instance.PaintCameraActive ? Instance.CameraPaintReach : Math.Min(5f, player.m_maxPlaceDistance);
     // Cast from the camera lens; reach is measured from the body's eye point.
-    float maxRayDistance = CameraMath.BuildRayDistance(Vector3.Distance(gamera.transform.position, player.GetEyePoint()), reach, 0f);
+    float maxRayDistance = CameraMath.BuildRayDistance(Vector3.Distance(gameCamera.transform.position, player.GetEyePoint()), reach, 0f);
     // The ray may need to be longer than the reach since it starts at the camera, which can be far
     // from the body.
-    if (!Physics.Raycast(gamera.transform.position, gamera.transform.forward, out RaycastHit hit, maxRayDistance, (int)RemoveRayMask.GetValue(player), QueryTriggerInteraction.Ignore)) return false;
+    if (!Physics.Raycast(gameCamera.transform.position, gameCamera.transform.forward, out RaycastHit hit, maxRayDistance, (int)RemoveRayMask.GetValue(player), QueryTriggerInteraction.Ignore)) return false;
     // Reach is measured from the body's eye, not the lens, so the camera can't paint beyond it.
     if (Vector3.Distance(player.GetEyePoint(), hit.point) > reach) return false;
     Piece piece = hit.collider.GetComponentInParent<Piece>(); WearNTear wear = piece ? piece.GetComponent<WearNTear>() : null;
@@ -1293,12 +1292,12 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     }
   }
   private void ClearPaintSync() { _syncQueue?.Clear(); _syncFrame = -1; _syncChecked = _syncChanged = 0; _syncMs = _syncMax = 0; _syncNextReport = 0; }
-  internal void SetPreview(Piece wear, int finish, float opacity = -1f) {
+  internal void SetPreview(Piece piece, int finish, float opacity = -1f) {
     // Finish 0 always previews native opacity.
     opacity = finish == 0 ? -1f : NaturalPaintLogic.CrystalOpacity.Normalize(opacity);
-    if (_previewPiece == wear && _previewFinish == finish && _previewOpacity == opacity) return;
-    ClearPreview(); Track(wear); if (!_painted.TryGetValue(wear, out PaintedPiece entry) || !NaturalPaintLogic.MaterialRules.Accepts(entry.Kind, finish)) return;
-    _previewPiece = wear; _previewFinish = finish; _previewOpacity = opacity; ApplyPiece(entry);
+    if (_previewPiece == piece && _previewFinish == finish && _previewOpacity == opacity) return;
+    ClearPreview(); Track(piece); if (!_painted.TryGetValue(piece, out PaintedPiece entry) || !NaturalPaintLogic.MaterialRules.Accepts(entry.Kind, finish)) return;
+    _previewPiece = piece; _previewFinish = finish; _previewOpacity = opacity; ApplyPiece(entry);
   }
   internal void ClearPreview() { Piece previous = _previewPiece; _previewPiece = null; if (previous && _painted.TryGetValue(previous, out PaintedPiece entry)) ApplyPiece(entry); }
   internal void Track(Piece piece) {
@@ -1311,8 +1310,8 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     // Unpainted pieces aren't touched so their renderers stay native until needed.
     if (NaturalPaintLogic.Palette.IsValid(entry.Saved) && entry.Saved != 0) ApplyPiece(entry);
   }
-  internal void RefreshSaved(Piece wear) { if (!_painted.TryGetValue(wear, out PaintedPiece entry)) return; entry.Saved = entry.View.GetZDO().GetInt(PaintHash); entry.Opacity = ReadCrystalOpacity(wear); ApplyPiece(entry); }
-  internal bool HasPaintableSurfaces(Piece wear) { if (!_painted.TryGetValue(wear, out PaintedPiece entry)) return false; BuildSurfaces(entry); return entry.Surfaces.Count > 0; }
+  internal void RefreshSaved(Piece piece) { if (!_painted.TryGetValue(piece, out PaintedPiece entry)) return; entry.Saved = entry.View.GetZDO().GetInt(PaintHash); entry.Opacity = ReadCrystalOpacity(piece); ApplyPiece(entry); }
+  internal bool HasPaintableSurfaces(Piece piece) { if (!_painted.TryGetValue(piece, out PaintedPiece entry)) return false; BuildSurfaces(entry); return entry.Surfaces.Count > 0; }
   private void BuildSurfaces(PaintedPiece entry) {
     // Surfaces are built once per entry. After that, slots come from the cached base colours.
     if (entry.Built) return; entry.Built = true;
@@ -1414,14 +1413,14 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
         if (ZInput.GetButtonDown("JoyLBumper") || ZInput.GetKeyDown(KeyCode.PageUp)) SetPalettePage(NaturalPaintLogic.PaletteLayout.NextPage(_pageIndex, -1));
         else if (ZInput.GetButtonDown("JoyRBumper") || ZInput.GetKeyDown(KeyCode.PageDown)) SetPalettePage(NaturalPaintLogic.PaletteLayout.NextPage(_pageIndex, 1));
         bool crystal = NaturalPaintLogic.PaletteLayout.Materials[_pageIndex] == NaturalPaintLogic.PaintMaterial.Crystal;
-        bool menu = crystal && ZInput.GetButton("JoyButtonX");
+        bool transparencyModifier = crystal && ZInput.GetButton("JoyButtonX");
         if (crystal) {
-          float direction = (menu && ZInput.GetButton("JoyRTrigger") || ZInput.GetKey(KeyCode.RightBracket, true) ? 1f : 0f) - (menu && ZInput.GetButton("JoyLTrigger") || ZInput.GetKey(KeyCode.LeftBracket, true) ? 1f : 0f);
+          float direction = (transparencyModifier && ZInput.GetButton("JoyRTrigger") || ZInput.GetKey(KeyCode.RightBracket, true) ? 1f : 0f) - (transparencyModifier && ZInput.GetButton("JoyLTrigger") || ZInput.GetKey(KeyCode.LeftBracket, true) ? 1f : 0f);
           // Holding a key changes transparency by 45 percentage points per second.
           if (direction != 0f) ChangeTransparency(_opacitySlider.value + direction * 45f * Time.unscaledDeltaTime);
           if (ZInput.GetButtonDown("JoyButtonY")) UseNativeTransparency();
         }
-        if (!menu && NaturalPaintLogic.PaletteLayout.SetCount(_pageIndex) > 1) {
+        if (!transparencyModifier && NaturalPaintLogic.PaletteLayout.SetCount(_pageIndex) > 1) {
           if (ZInput.GetButtonDown("JoyLTrigger") || ZInput.GetKeyDown(KeyCode.Minus)) ChangeColourSet(-1);
           else if (ZInput.GetButtonDown("JoyRTrigger") || ZInput.GetKeyDown(KeyCode.Equals)) ChangeColourSet(1);
         }

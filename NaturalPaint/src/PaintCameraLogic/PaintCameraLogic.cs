@@ -32,11 +32,10 @@ namespace PaintCameraLogic {
             double yaw = yawDegrees*Math.PI/180.0;
             double pitch = pitchDegrees*Math.PI/180.0;
             float sy = (float)Math.Sin(yaw), cy = (float)Math.Cos(yaw);
-            // Despite the names, sp holds the pitch cosine and pp the pitch sine. Positive pitch
-            // makes forward movement go downward, and yaw 0 faces +Z.
-            float sp = (float)Math.Cos(pitch), pp = (float)Math.Sin(pitch);
+            // Positive pitch makes forward movement go downward, and yaw 0 faces +Z.
+            float cp = (float)Math.Cos(pitch), sp = (float)Math.Sin(pitch);
             float rightX = cy, rightZ = -sy;
-            float forwardX = sy*sp, forwardY = -pp, forwardZ = cy*sp;
+            float forwardX = sy*cp, forwardY = -sp, forwardZ = cy*cp;
             return new MovementVector(rightX*strafe + forwardX*forward,
                 vertical + forwardY*forward,
                 rightZ*strafe + forwardZ*forward);
@@ -138,8 +137,8 @@ namespace PaintCameraLogic {
             // A key press recorded on an earlier frame with no chord in between toggles now. A
             // pending key press is also cleared when a chord fires, so one gesture never toggles
             // twice.
-            bool controllerAlone = HasPendingKeyboard && frame > _keyboardFrame;
-            if (chord && controllerAllowed || controllerAlone) {
+            bool keyboardAlone = HasPendingKeyboard && frame > _keyboardFrame;
+            if (chord && controllerAllowed || keyboardAlone) {
                 CancelPending();
                 return true;
             }
