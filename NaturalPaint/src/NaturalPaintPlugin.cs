@@ -129,9 +129,9 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
   private GameObject _opacityControls;
   private Slider _opacitySlider;
   private TMP_Text _paletteCaption;
-  private readonly Button[] _paletteButtons = new Button[21];
-  private readonly Image[] _swatchImages = new Image[15];
-  private readonly TMP_Text[] _swatchLabels = new TMP_Text[15];
+  private readonly Button[] _paletteButtons = new Button[NaturalPaintLogic.PaletteLayout.SlotCount];
+  private readonly Image[] _swatchImages = new Image[NaturalPaintLogic.PaletteLayout.SwatchesPerPage];
+  private readonly TMP_Text[] _swatchLabels = new TMP_Text[NaturalPaintLogic.PaletteLayout.SwatchesPerPage];
   private Piece _paletteTarget;
   private int _focusSlot;
   private int _pageIndex, _lastPageIndex;
@@ -820,7 +820,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     // Removing the last piece frees the material lock for the next selection.
     if (existing >= 0) { _buildingSelection.RemoveAt(existing); if (_buildingSelection.Count == 0) _buildingClearMaterial = NaturalPaintLogic.PaintMaterial.Unsupported; RemoveBuildingHighlight(target.Piece); return; }
     // Multi-paint allows at most 500 pieces per batch.
-    if (_buildingSelection.Count >= 500) { Tell(player, "Select up to 500 pieces per batch."); return; }
+    if (_buildingSelection.Count >= NaturalPaintLogic.BatchPaintRules.MaxPieces) { Tell(player, "Select up to 500 pieces per batch."); return; }
     if (!NaturalPaintLogic.MaterialRules.Accepts(target.Kind, _multiFinish)) { Tell(player, "This finish cannot paint " + NaturalPaintLogic.MaterialRules.DisplayName(target.Kind) + "."); return; }
     // A removal batch (finish 0) stays on one clear material.
     if (_multiFinish == 0 && _buildingSelection.Count > 0 && !NaturalPaintLogic.BatchPaintRules.SameClearMaterial(_buildingClearMaterial, target.Kind)) { Tell(player, "This removal batch is " + NaturalPaintLogic.MaterialRules.DisplayName(_buildingClearMaterial) + " only. Clear the selection to choose another material."); return; }
@@ -1456,7 +1456,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     _pageIndex = page; _lastPageIndex = page;
     // Example: 2 sets → colourSet is clamped to 0..1.
     _colourSet = Mathf.Clamp(colourSet, 0, NaturalPaintLogic.PaletteLayout.SetCount(page) - 1);
-    for (int slot = 0; slot < 15; slot++) {
+    for (int slot = 0; slot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage; slot++) {
       NaturalPaintLogic.Finish finish = NaturalPaintLogic.Palette.Get(NaturalPaintLogic.PaletteLayout.FinishAt(page, _colourSet, slot));
       _swatchLabels[slot].text = finish.Name;
       ColorUtility.TryParseHtmlString(finish.Swatch, out Color color); _swatchImages[slot].color = color;
@@ -1472,25 +1472,25 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
   /// </summary>
   private void ChangeColourSet(int direction) { int count = NaturalPaintLogic.PaletteLayout.SetCount(_pageIndex); SetPalettePage(_pageIndex, (_colourSet + direction + count) % count); }
   internal void FocusSlot(int slot) {
-    if (slot < 0 || slot >= 21) return;
+    if (slot < 0 || slot >= NaturalPaintLogic.PaletteLayout.SlotCount) return;
     // Slots 0–14 are swatches, 15 restore, 16 copy, 17 close, 18 clear house, 19 undo, 20
     // multi-paint. Only 0–15 preview a finish.
-    _focusSlot = slot; int id = slot < 15 ? NaturalPaintLogic.PaletteLayout.FinishAt(_pageIndex, _colourSet, slot) : 0;
+    _focusSlot = slot; int id = slot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage ? NaturalPaintLogic.PaletteLayout.FinishAt(_pageIndex, _colourSet, slot) : 0;
     NaturalPaintLogic.Finish finish = NaturalPaintLogic.Palette.Get(id);
-    if (slot == 16) _paletteCaption.text = _paletteTarget ? "Copy saved finish: " + ReadFinish(_paletteTarget).Name : "Aim at a piece before opening the palette";
-    else if (slot == 17) _paletteCaption.text = "Close the palette";
-    else if (slot == 18) _paletteCaption.text = "Aim at a house · Clear connected pieces of the same material only";
-    else if (slot == 19) _paletteCaption.text = "Undo the last clear or multi-paint batch: " + _buildingUndo.Count + " pieces";
-    else if (slot == 20) _paletteCaption.text = "Select several pieces to paint with " + SelectedFinish.Name;
+    if (slot == NaturalPaintLogic.PaletteLayout.CopySlot) _paletteCaption.text = _paletteTarget ? "Copy saved finish: " + ReadFinish(_paletteTarget).Name : "Aim at a piece before opening the palette";
+    else if (slot == NaturalPaintLogic.PaletteLayout.CloseSlot) _paletteCaption.text = "Close the palette";
+    else if (slot == NaturalPaintLogic.PaletteLayout.ClearBuildingSlot) _paletteCaption.text = "Aim at a house · Clear connected pieces of the same material only";
+    else if (slot == NaturalPaintLogic.PaletteLayout.UndoBuildingSlot) _paletteCaption.text = "Undo the last clear or multi-paint batch: " + _buildingUndo.Count + " pieces";
+    else if (slot == NaturalPaintLogic.PaletteLayout.MultiPaintSlot) _paletteCaption.text = "Select several pieces to paint with " + SelectedFinish.Name;
     else _paletteCaption.text = id == 0 ? "Restore original colour and transparency" : finish.Name + " · " + NaturalPaintLogic.MaterialRules.DisplayName(NaturalPaintLogic.PaletteLayout.Materials[_pageIndex]);
-    if (_paletteTarget && slot < 15 && !NaturalPaintLogic.MaterialRules.Accepts(ClassifyPiece(_paletteTarget), id)) _paletteCaption.text += "\nChoose the " + NaturalPaintLogic.MaterialRules.DisplayName(ClassifyPiece(_paletteTarget)) + " page for this target";
+    if (_paletteTarget && slot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage && !NaturalPaintLogic.MaterialRules.Accepts(ClassifyPiece(_paletteTarget), id)) _paletteCaption.text += "\nChoose the " + NaturalPaintLogic.MaterialRules.DisplayName(ClassifyPiece(_paletteTarget)) + " page for this target";
     for (int i = 0; i < _paletteButtons.Length; i++) _paletteButtons[i].GetComponent<Image>().color = i == slot ? new Color(.38f, .30f, .18f, 1f) : new Color(.16f, .15f, .13f, 1f);
-    if (_paletteTarget && slot <= 15) SetPreview(_paletteTarget, id, _paletteOpacity); else ClearPreview();
+    if (_paletteTarget && slot <= NaturalPaintLogic.PaletteLayout.RestoreSlot) SetPreview(_paletteTarget, id, _paletteOpacity); else ClearPreview();
   }
   private void ActivateSlot(int slot) {
     if (!PaletteOpen) return;
-    if (slot >= 0 && slot < 15) SelectFinish(NaturalPaintLogic.PaletteLayout.FinishAt(_pageIndex, _colourSet, slot));
-    else if (slot == 15) SelectFinish(0); else if (slot == 16) CopyTarget(); else if (slot == 17) ClosePalette(); else if (slot == 18) StartBuildingSelection(); else if (slot == 19) PreviewBuildingUndo(); else if (slot == 20) StartMultiPaint();
+    if (slot >= 0 && slot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage) SelectFinish(NaturalPaintLogic.PaletteLayout.FinishAt(_pageIndex, _colourSet, slot));
+    else if (slot == NaturalPaintLogic.PaletteLayout.RestoreSlot) SelectFinish(0); else if (slot == NaturalPaintLogic.PaletteLayout.CopySlot) CopyTarget(); else if (slot == NaturalPaintLogic.PaletteLayout.CloseSlot) ClosePalette(); else if (slot == NaturalPaintLogic.PaletteLayout.ClearBuildingSlot) StartBuildingSelection(); else if (slot == NaturalPaintLogic.PaletteLayout.UndoBuildingSlot) PreviewBuildingUndo(); else if (slot == NaturalPaintLogic.PaletteLayout.MultiPaintSlot) StartMultiPaint();
   }
   /// <summary>
   /// Crystal finishes store the palette opacity; restore resets it to native. Config is saved at
@@ -1502,8 +1502,8 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
   /// The slider shows transparency as 100 − alpha%. Example: alpha 0.3 → 70%.
   /// </summary>
   private void RefreshOpacityUi() { float alpha = NaturalPaintLogic.CrystalOpacity.Alpha(NativeCrystalAlpha(_paletteTarget), _paletteOpacity); _opacitySlider.SetValueWithoutNotify((1f - alpha) * 100f); _opacityLabel.text = _paletteOpacity < 0f ? "Transparency: native" : "Transparency: " + Mathf.RoundToInt((1f - alpha) * 100f) + "%"; }
-  private void ChangeTransparency(float percent) { _paletteOpacity = NaturalPaintLogic.CrystalOpacity.FromTransparency(percent); RefreshOpacityUi(); FocusSlot(_focusSlot < 15 ? _focusSlot : 0); }
-  private void UseNativeTransparency() { _paletteOpacity = -1f; RefreshOpacityUi(); FocusSlot(_focusSlot < 15 ? _focusSlot : 0); }
+  private void ChangeTransparency(float percent) { _paletteOpacity = NaturalPaintLogic.CrystalOpacity.FromTransparency(percent); RefreshOpacityUi(); FocusSlot(_focusSlot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage ? _focusSlot : 0); }
+  private void UseNativeTransparency() { _paletteOpacity = -1f; RefreshOpacityUi(); FocusSlot(_focusSlot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage ? _focusSlot : 0); }
   private RectTransform Box(Transform parent, string name, Vector2 size, Vector2 pos, Color color) { var go = new GameObject(name, typeof(RectTransform), typeof(Image)); var r = go.GetComponent<RectTransform>(); r.SetParent(parent, false); r.anchorMin = r.anchorMax = new Vector2(.5f, 1); r.pivot = new Vector2(.5f, 1); r.sizeDelta = size; r.anchoredPosition = pos; go.GetComponent<Image>().color = color; return r; }
   private TMP_Text Label(Transform parent, string text, float size, Vector2 dimensions, Vector2 position, TextAlignmentOptions align = TextAlignmentOptions.Left) { var go = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI)); var r = go.GetComponent<RectTransform>(); r.SetParent(parent, false); r.anchorMin = r.anchorMax = new Vector2(.5f, 1); r.pivot = new Vector2(.5f, 1); r.sizeDelta = dimensions; r.anchoredPosition = position; var t = go.GetComponent<TextMeshProUGUI>(); t.font = Hud.instance && Hud.instance.m_pieceDescription ? Hud.instance.m_pieceDescription.font : TMP_Settings.defaultFontAsset; t.text = text; t.fontSize = size; t.color = new Color(.94f,.90f,.82f); t.alignment = align; t.raycastTarget = false; return t; }
   /// <summary>
@@ -1525,7 +1525,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     _pageTitle = Label(panel, "", 23, new Vector2(360,40), new Vector2(0,-110), TextAlignmentOptions.Center);
     _pageTitle.enableAutoSizing = true; _pageTitle.fontSizeMin = 16; _pageTitle.fontSizeMax = 23;
     ActionButton(panel, "Next  >", new Vector2(160,40), new Vector2(265,-110), () => SetPalettePage(NaturalPaintLogic.PaletteLayout.NextPage(_pageIndex,1)));
-    for (int slot = 0; slot < 15; slot++) {
+    for (int slot = 0; slot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage; slot++) {
       // A 3-column grid spaced 232 px across and 72 px down. Slot 7 → column 1 (x 0), row 2 (y
       // -312).
       int captured = slot; float x = (slot % 3 - 1) * 232; float y = -168 - slot / 3 * 72;
@@ -1546,9 +1546,9 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     ActionButton(opacityBox, "Native / Y", new Vector2(170,32), new Vector2(260,0), UseNativeTransparency);
     _paletteCaption = Label(panel, "", 20, new Vector2(690,52), new Vector2(0,-606), TextAlignmentOptions.Center);
     string[] commands = {"Restore original", "Copy target colour", "Close"};
-    for (int i=0;i<commands.Length;i++) { int captured=15+i; _paletteButtons[15+i]=ActionButton(panel, commands[i], new Vector2(220,47), new Vector2((i-1)*232,-660), () => ActivateSlot(captured)); _paletteButtons[15+i].gameObject.AddComponent<PaintPaletteHover>().SlotIndex=15+i; }
+    for (int i=0;i<commands.Length;i++) { int captured=NaturalPaintLogic.PaletteLayout.RestoreSlot+i; _paletteButtons[NaturalPaintLogic.PaletteLayout.RestoreSlot+i]=ActionButton(panel, commands[i], new Vector2(220,47), new Vector2((i-1)*232,-660), () => ActivateSlot(captured)); _paletteButtons[NaturalPaintLogic.PaletteLayout.RestoreSlot+i].gameObject.AddComponent<PaintPaletteHover>().SlotIndex=NaturalPaintLogic.PaletteLayout.RestoreSlot+i; }
     string[] building = {"Clear house colours", "Undo last batch", "Multi-paint"};
-    for (int i=0;i<building.Length;i++) { int captured=18+i; _paletteButtons[18+i]=ActionButton(panel, building[i], new Vector2(220,47), new Vector2((i-1)*232,-714), () => ActivateSlot(captured)); _paletteButtons[18+i].gameObject.AddComponent<PaintPaletteHover>().SlotIndex=18+i; }
+    for (int i=0;i<building.Length;i++) { int captured=NaturalPaintLogic.PaletteLayout.ClearBuildingSlot+i; _paletteButtons[NaturalPaintLogic.PaletteLayout.ClearBuildingSlot+i]=ActionButton(panel, building[i], new Vector2(220,47), new Vector2((i-1)*232,-714), () => ActivateSlot(captured)); _paletteButtons[NaturalPaintLogic.PaletteLayout.ClearBuildingSlot+i].gameObject.AddComponent<PaintPaletteHover>().SlotIndex=NaturalPaintLogic.PaletteLayout.ClearBuildingSlot+i; }
     Label(panel, "Stick / D-pad: browse · A: select · B: close · LB/RB: material\nKeyboard: arrows, Enter, Esc, PgUp/PgDn · LT/RT or -/+: colour set\nCrystal transparency: hold X + LT/RT, or [ / ] · Y: native", 17, new Vector2(690,84), new Vector2(0,-774), TextAlignmentOptions.Center);
   }
   private void Awake() { Instance = this; _diagnosticKey = Config.Bind("Diagnostics", "DumpStatus", new KeyboardShortcut(KeyCode.F10), "Write brush registration, selected recipe, UI state and patch owners to BepInEx/LogOutput.log."); BindFeedbackConfig(); BindPaintConfig(); BindCameraConfig();

@@ -52,7 +52,7 @@ namespace PaintFixtureSupport
                     if (kind == PaintMaterial.Unsupported) kind = SurfaceRules.LabelKind(renderer.name);
                     // Slots whose material and renderer names give no kind, or that AcceptSlot
                     // rejects (flames, fuel, effects), do not vote.
-                    if ((int)kind == 0 || !AcceptSlot((int)kind, material, renderer, piece)) continue;
+                    if (kind == PaintMaterial.Unsupported || !AcceptSlot((int)kind, material, renderer, piece)) continue;
                     // Mixed kinds, e.g. Stone then Metal, make the inference ambiguous, so the
                     // caller's kind stands.
                     if (inferred != 0 && inferred != (int)kind) return original;
