@@ -79,7 +79,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     public float Opacity;
     public float OwnershipDeadline;
     public int AppliedFinish;
-    public float AppliedOpacity = -1f;
+    public float AppliedOpacity = NaturalPaintLogic.CrystalOpacity.Original;
   }
   private BuildingStage _buildingStage = BuildingStage.None;
   private NaturalPaintLogic.BuildingConnectivity _buildingGraph;
@@ -104,13 +104,13 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
   private Button _buildingConfirm, _buildingCancel, _buildingEdit;
   private bool _buildingMultiPaint;
   private int _multiFinish;
-  private float _multiOpacity = -1f;
+  private float _multiOpacity = NaturalPaintLogic.CrystalOpacity.Original;
   private static readonly Color BuildingPreviewColour = new(0.12f, 0.65f, 0.28f, 1f);
   private readonly HashSet<Piece> _buildingPreviewPieces = new();
   private BrushTarget _hoverTarget;
   private Piece _previewPiece;
   private int _previewFinish;
-  private float _previewOpacity = -1f;
+  private float _previewOpacity = NaturalPaintLogic.CrystalOpacity.Original;
   private readonly Dictionary<Piece, PaintedPiece> _painted = new();
   private readonly Dictionary<Renderer, Surface> _surfaces = new();
   private readonly List<Piece> _deadPieces = new();
@@ -136,7 +136,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
   private int _focusSlot;
   private int _pageIndex, _lastPageIndex;
   private int _openedFrame;
-  private float _paletteOpacity = -1f;
+  private float _paletteOpacity = NaturalPaintLogic.CrystalOpacity.Original;
   private bool _explicitPaletteToolSwitch;
   private readonly NaturalPaintLogic.PaletteReleaseGuard _releaseGuard = new();
   private static readonly string[] PaletteButtonsHeld = {"JoyButtonA","JoyButtonB","JoyButtonX","JoyButtonY","JoyBuildMenu","JoyDPadLeft","JoyDPadRight","JoyDPadUp","JoyDPadDown","JoyLBumper","JoyRBumper","JoyLTrigger","JoyRTrigger"};
@@ -625,7 +625,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
       Bounds bounds = _buildingNodeBounds[node];
       if (!_buildingHasBounds) { _buildingBounds = bounds; _buildingHasBounds = true; } else _buildingBounds.Encapsulate(bounds);
       int finish = entry.View.GetZDO().GetInt(PaintHash);
-      float opacity = entry.View.GetZDO().GetFloat(CrystalOpacityHash, -1f);
+      float opacity = entry.View.GetZDO().GetFloat(CrystalOpacityHash, NaturalPaintLogic.CrystalOpacity.Original);
       // Pieces that already show the original look are left out of the clear.
       if (!NaturalPaintLogic.BuildingClearRules.Changed(finish, opacity)) continue;
       if (!PrivateArea.CheckAccess(entry.Piece.transform.position, 0f, false, false)) { _buildingProtected++; continue; }
@@ -654,7 +654,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
       ResolveBuildingRecord(record);
       // A piece is restored only if it still shows exactly what the batch wrote; any later repaint
       // excludes it.
-      if (record.Piece && record.View && record.View.IsValid() && PrivateArea.CheckAccess(record.Piece.transform.position, 0f, false, false) && NaturalPaintLogic.BuildingClearRules.Matches(record.View.GetZDO().GetInt(PaintHash), record.View.GetZDO().GetFloat(CrystalOpacityHash, -1f), record.AppliedFinish, record.AppliedOpacity)) {
+      if (record.Piece && record.View && record.View.IsValid() && PrivateArea.CheckAccess(record.Piece.transform.position, 0f, false, false) && NaturalPaintLogic.BuildingClearRules.Matches(record.View.GetZDO().GetInt(PaintHash), record.View.GetZDO().GetFloat(CrystalOpacityHash, NaturalPaintLogic.CrystalOpacity.Original), record.AppliedFinish, record.AppliedOpacity)) {
         _buildingSelection.Add(record);
         HighlightBuildingPiece(record.Piece);
       }
@@ -743,7 +743,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     ZDO zdo = record.View.GetZDO(); int expectedFinish = _buildingIsUndo ? record.AppliedFinish : record.Finish; float expectedOpacity = _buildingIsUndo ? record.AppliedOpacity : record.Opacity;
     // Optimistic check: if the stored values no longer match what the review saw, someone changed
     // the piece and it is left alone.
-    if (!NaturalPaintLogic.BuildingClearRules.Matches(zdo.GetInt(PaintHash), zdo.GetFloat(CrystalOpacityHash, -1f), expectedFinish, expectedOpacity)) { _buildingSkipped++; return; }
+    if (!NaturalPaintLogic.BuildingClearRules.Matches(zdo.GetInt(PaintHash), zdo.GetFloat(CrystalOpacityHash, NaturalPaintLogic.CrystalOpacity.Original), expectedFinish, expectedOpacity)) { _buildingSkipped++; return; }
     if (_buildingMultiPaint && !NaturalPaintLogic.MaterialRules.Accepts(ClassifyPiece(record.Piece), _multiFinish)) { _buildingSkipped++; return; }
     if (!record.View.IsOwner()) {
       // Ownership is requested once. The record then waits up to 2 s, going back to the queue,
@@ -752,7 +752,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
       if (!record.View.IsOwner()) { if (Time.unscaledTime < record.OwnershipDeadline) _buildingQueue.Enqueue(record); else _buildingSkipped++; return; }
     }
     int finish = _buildingIsUndo ? record.Finish : (_buildingMultiPaint ? _multiFinish : 0);
-    float opacity = _buildingIsUndo ? record.Opacity : (_buildingMultiPaint ? NaturalPaintLogic.BatchPaintRules.Opacity(_multiFinish, ClassifyPiece(record.Piece) == NaturalPaintLogic.PaintMaterial.Crystal, _multiOpacity, record.Opacity) : -1f);
+    float opacity = _buildingIsUndo ? record.Opacity : (_buildingMultiPaint ? NaturalPaintLogic.BatchPaintRules.Opacity(_multiFinish, ClassifyPiece(record.Piece) == NaturalPaintLogic.PaintMaterial.Crystal, _multiOpacity, record.Opacity) : NaturalPaintLogic.CrystalOpacity.Original);
     // A write that would change nothing is skipped so it isn't counted or added to undo.
     if (NaturalPaintLogic.BuildingClearRules.Matches(expectedFinish, expectedOpacity, finish, opacity)) { _buildingSkipped++; return; }
     // The paint id and opacity are written one after the other on this owned piece.
@@ -827,7 +827,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     if (!PrivateArea.CheckAccess(target.Piece.transform.position, 0f, true, false)) return;
     if (!HasPaintableSurfaces(target.Piece)) { Tell(player, "This piece has no supported paint surface."); return; }
     ZNetView view = target.Piece.GetComponent<ZNetView>(); if (!view || !view.IsValid()) return;
-    int finish = view.GetZDO().GetInt(PaintHash); float opacity = view.GetZDO().GetFloat(CrystalOpacityHash, -1f);
+    int finish = view.GetZDO().GetInt(PaintHash); float opacity = view.GetZDO().GetFloat(CrystalOpacityHash, NaturalPaintLogic.CrystalOpacity.Original);
     float targetOpacity = NaturalPaintLogic.BatchPaintRules.Opacity(_multiFinish, target.Kind == NaturalPaintLogic.PaintMaterial.Crystal, _multiOpacity, opacity);
     if (NaturalPaintLogic.BuildingClearRules.Matches(finish, opacity, _multiFinish, targetOpacity)) { Tell(player, "This piece already has the selected finish."); return; }
     if (_multiFinish == 0 && _buildingSelection.Count == 0) _buildingClearMaterial = target.Kind;
@@ -901,7 +901,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
       bool opacityChanged = false;
       if (target.Kind == NaturalPaintLogic.PaintMaterial.Crystal) {
         // Restoring the original (finish 0) also returns opacity to the native value (-1).
-        float opacity = SelectedFinish.Id == 0 ? -1f : NaturalPaintLogic.CrystalOpacity.Normalize(_selectedOpacity.Value);
+        float opacity = SelectedFinish.Id == 0 ? NaturalPaintLogic.CrystalOpacity.Original : NaturalPaintLogic.CrystalOpacity.Normalize(_selectedOpacity.Value);
         opacityChanged = ReadCrystalOpacity(target.Piece) != opacity;
         if (opacityChanged) {
           // The opacity write needs ownership too. If it was lost after the commit, the display is
@@ -1197,7 +1197,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
 
   private sealed class PaintedPiece {
     internal Piece Piece; internal WearNTear Wear; internal NaturalPaintLogic.PaintMaterial Kind; internal ZNetView View; internal int Saved; internal bool Highlighted, Built;
-    internal float Opacity = -1f;
+    internal float Opacity = NaturalPaintLogic.CrystalOpacity.Original;
     internal readonly List<Surface> Surfaces = new();
   }
   private sealed class Slot { internal int Index, Property; internal Color Base; }
@@ -1292,9 +1292,9 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
     }
   }
   private void ClearPaintSync() { _syncQueue?.Clear(); _syncFrame = -1; _syncChecked = _syncChanged = 0; _syncMs = _syncMax = 0; _syncNextReport = 0; }
-  internal void SetPreview(Piece piece, int finish, float opacity = -1f) {
+  internal void SetPreview(Piece piece, int finish, float opacity = NaturalPaintLogic.CrystalOpacity.Original) {
     // Finish 0 always previews native opacity.
-    opacity = finish == 0 ? -1f : NaturalPaintLogic.CrystalOpacity.Normalize(opacity);
+    opacity = finish == 0 ? NaturalPaintLogic.CrystalOpacity.Original : NaturalPaintLogic.CrystalOpacity.Normalize(opacity);
     if (_previewPiece == piece && _previewFinish == finish && _previewOpacity == opacity) return;
     ClearPreview(); Track(piece); if (!_painted.TryGetValue(piece, out PaintedPiece entry) || !NaturalPaintLogic.MaterialRules.Accepts(entry.Kind, finish)) return;
     _previewPiece = piece; _previewFinish = finish; _previewOpacity = opacity; ApplyPiece(entry);
@@ -1361,7 +1361,7 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
   }
   private static float ReadCrystalOpacity(Piece piece) {
     ZNetView view = piece ? piece.GetComponent<ZNetView>() : null;
-    return view && view.IsValid() ? NaturalPaintLogic.CrystalOpacity.Normalize(view.GetZDO().GetFloat(CrystalOpacityHash, -1f)) : -1f;
+    return view && view.IsValid() ? NaturalPaintLogic.CrystalOpacity.Normalize(view.GetZDO().GetFloat(CrystalOpacityHash, NaturalPaintLogic.CrystalOpacity.Original)) : NaturalPaintLogic.CrystalOpacity.Original;
   }
   private float NativeCrystalAlpha(Piece piece) {
     if (piece && _painted.TryGetValue(piece, out PaintedPiece entry) && entry.Kind == NaturalPaintLogic.PaintMaterial.Crystal) {
@@ -1496,14 +1496,14 @@ public sealed class NaturalPaintPlugin : BaseUnityPlugin {
   /// Crystal finishes store the palette opacity; restore resets it to native. Config is saved at
   /// once.
   /// </summary>
-  private void SelectFinish(int id) { if (!NaturalPaintLogic.Palette.IsValid(id)) return; _selectedId.Value = id; if (id == 0) _selectedOpacity.Value = -1f; else if (NaturalPaintLogic.Palette.Get(id).Group == "Crystal") _selectedOpacity.Value = _paletteOpacity; Config.Save(); ClosePalette(); Tell(Player.m_localPlayer, "Selected: " + NaturalPaintLogic.Palette.Get(id).Name); }
+  private void SelectFinish(int id) { if (!NaturalPaintLogic.Palette.IsValid(id)) return; _selectedId.Value = id; if (id == 0) _selectedOpacity.Value = NaturalPaintLogic.CrystalOpacity.Original; else if (NaturalPaintLogic.Palette.Get(id).Group == "Crystal") _selectedOpacity.Value = _paletteOpacity; Config.Save(); ClosePalette(); Tell(Player.m_localPlayer, "Selected: " + NaturalPaintLogic.Palette.Get(id).Name); }
   private void CopyTarget() { if (!_paletteTarget) { _paletteCaption.text = "Aim at a building piece before opening the palette"; return; } _paletteOpacity = ReadCrystalOpacity(_paletteTarget); SelectFinish(ReadFinish(_paletteTarget).Id); }
   /// <summary>
   /// The slider shows transparency as 100 − alpha%. Example: alpha 0.3 → 70%.
   /// </summary>
   private void RefreshOpacityUi() { float alpha = NaturalPaintLogic.CrystalOpacity.Alpha(NativeCrystalAlpha(_paletteTarget), _paletteOpacity); _opacitySlider.SetValueWithoutNotify((1f - alpha) * 100f); _opacityLabel.text = _paletteOpacity < 0f ? "Transparency: native" : "Transparency: " + Mathf.RoundToInt((1f - alpha) * 100f) + "%"; }
   private void ChangeTransparency(float percent) { _paletteOpacity = NaturalPaintLogic.CrystalOpacity.FromTransparency(percent); RefreshOpacityUi(); FocusSlot(_focusSlot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage ? _focusSlot : 0); }
-  private void UseNativeTransparency() { _paletteOpacity = -1f; RefreshOpacityUi(); FocusSlot(_focusSlot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage ? _focusSlot : 0); }
+  private void UseNativeTransparency() { _paletteOpacity = NaturalPaintLogic.CrystalOpacity.Original; RefreshOpacityUi(); FocusSlot(_focusSlot < NaturalPaintLogic.PaletteLayout.SwatchesPerPage ? _focusSlot : 0); }
   private RectTransform Box(Transform parent, string name, Vector2 size, Vector2 pos, Color color) { var go = new GameObject(name, typeof(RectTransform), typeof(Image)); var r = go.GetComponent<RectTransform>(); r.SetParent(parent, false); r.anchorMin = r.anchorMax = new Vector2(.5f, 1); r.pivot = new Vector2(.5f, 1); r.sizeDelta = size; r.anchoredPosition = pos; go.GetComponent<Image>().color = color; return r; }
   private TMP_Text Label(Transform parent, string text, float size, Vector2 dimensions, Vector2 position, TextAlignmentOptions align = TextAlignmentOptions.Left) { var go = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI)); var r = go.GetComponent<RectTransform>(); r.SetParent(parent, false); r.anchorMin = r.anchorMax = new Vector2(.5f, 1); r.pivot = new Vector2(.5f, 1); r.sizeDelta = dimensions; r.anchoredPosition = position; var t = go.GetComponent<TextMeshProUGUI>(); t.font = Hud.instance && Hud.instance.m_pieceDescription ? Hud.instance.m_pieceDescription.font : TMP_Settings.defaultFontAsset; t.text = text; t.fontSize = size; t.color = new Color(.94f,.90f,.82f); t.alignment = align; t.raycastTarget = false; return t; }
   /// <summary>
